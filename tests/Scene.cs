@@ -29,6 +29,33 @@ public abstract class SceneTest
         return go.AddComponent<Camera>();
     }
 
+    // A particle as the engine's emission would put it in: white, size 1, `age` into a `life`-second life.
+    protected static ParticleSystem.Particle P(uint seed, Vector3 position, Vector3 velocity = default, float life = 5f, float age = 0f)
+        => new ParticleSystem.Particle
+        {
+            randomSeed = seed,
+            position = position,
+            velocity = velocity,
+            startLifetime = life,
+            remainingLifetime = life - age,
+            startSize = 1f,
+            startColor = new Color32(255, 255, 255, 255),
+        };
+
+    protected static ParticleSystem Emit(GameObject go, params ParticleSystem.Particle[] particles)
+    {
+        var ps = go.AddComponent<ParticleSystem>();
+        ps.SetParticles(particles, particles.Length);
+        return ps;
+    }
+
+    protected static ParticleSystem.Particle[] Particles(ParticleSystem ps)
+    {
+        var buffer = new ParticleSystem.Particle[ps.particleCount];
+        ps.GetParticles(buffer);
+        return buffer;
+    }
+
     protected static void Run(float seconds, float dt = 0.02f)
     {
         for (int i = Mathf.RoundToInt(seconds / dt); i > 0; i--) StandInLoop.Step(dt);
