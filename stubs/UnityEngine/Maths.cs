@@ -202,8 +202,8 @@ namespace UnityEngine
         static float Degrees(double radians)
         {
             float d = (float)(radians * 180.0 / Math.PI);
-            if (d < 0f) d += 360f;
-            return d >= 360f ? 0f : d;
+            if (d <= 0f) d += 360f;
+            return d >= 360f ? d - 360f : d;
         }
 
         static Quaternion Normalized(Quaternion q)
