@@ -52,6 +52,7 @@ static class Program
     {
         CultureInfo.CurrentCulture = CultureInfo.InvariantCulture;
         StandInLoop.Reset();
+        Random.InitState(7);
         var camera = New("Main Camera", new Vector3(0f, 1f, -10f)).AddComponent<Camera>();
         camera.gameObject.tag = "MainCamera";
 

@@ -77,6 +77,29 @@ public class CoordinatorTests : SceneTest
         Near(new Vector3(1f, 1f, 0f).normalized, Particles(c.Ps)[0].velocity);
     }
 
+    // About a vertical axis too, where the cone's and the ring's side vectors must not vanish.
+    [Fact]
+    public void VelocityExtrasConesAndRadialVelocitiesAddSpeedWithinTheirShapes()
+    {
+        var cone = Coord(c => c.ConeEntries = new[]
+        {
+            new Pac.ConeEntry { Axis = Vector3.up, Cone = new Pac.ConeParams { AngleMin = 30f, AngleMax = 30f, Inner = 1f }, SpeedMin = 2f, SpeedMax = 2f },
+        }, P(1, Vector3.zero));
+        var extra = Coord(c => c.VelocityExtras = new[] { new Pac.VelocityExtraEntry { Direction = Vector3.forward, ConeAngleDeg = 10f, SpeedMin = 3f, SpeedMax = 3f } },
+            P(1, Vector3.zero));
+        var ring = Coord(c => c.RadialVelocities = new[]
+        {
+            new Pac.RadialVelocityEntry { Axis = Vector3.up, Scale = Vector3.one, InnerFraction = 1f, SpeedMin = 2f, SpeedMax = 2f },
+        }, P(1, Vector3.zero));
+        StandInLoop.Step(0.02f);
+        Vector3 e = Particles(extra.Ps)[0].velocity, r = Particles(ring.Ps)[0].velocity;
+        Assert.Equal(3f, e.magnitude, 4);
+        Assert.InRange(Vector3.Angle(Vector3.forward, e), 0f, 10.01f);
+        Assert.Equal((2f, 0f), ((float)Math.Round(r.magnitude, 4), r.y));
+        Vector3 v = Particles(cone.Ps)[0].velocity;
+        Assert.Equal((2f, 30f), ((float)Math.Round(v.magnitude, 3), (float)Math.Round(Vector3.Angle(Vector3.up, v), 2)));
+    }
+
     // Forces
 
     [Fact]
@@ -169,6 +192,36 @@ public class CoordinatorTests : SceneTest
         Assert.Equal(13, p[0].startColor.a);
         Assert.Equal(10f * pixel, p[1].startSize, 5);
         Assert.Equal(255, p[1].startColor.a);
+    }
+
+    [Fact]
+    public void AlignRotationTwistsAndFreeOrientLaysTheParticleAlongItsVelocityFacingTheCamera()
+    {
+        MakeCamera(new Vector3(0f, 0f, -10f));
+        var c = Coord(c =>
+        {
+            c.HasAlignRotation = true;
+            c.AlignAxisLocal = Vector3.right;
+            c.FreeVelocityOrient = true;
+            c.FreeTwistMinDeg = c.FreeTwistMaxDeg = 90f;
+        }, P(1, Vector3.zero, Vector3.right));
+        StandInLoop.Step(0.02f);
+        var p = Particles(c.Ps)[0];
+        Assert.Equal(-90f, p.rotation, 3);
+        Quaternion q = Quaternion.Euler(p.rotation3D);
+        Near(new Vector3(0f, 0f, -1f), q * Vector3.forward);
+        Near(new Vector3(-1f, 0f, 0f), q * Vector3.up);
+    }
+
+    [Fact]
+    public void FreeOrientStillLaysAParticleFallingStraightAtATopDownCamera()
+    {
+        MakeCamera(new Vector3(0f, 10f, 0f)).transform.rotation = Quaternion.Euler(90f, 0f, 0f);
+        var c = Coord(c => c.FreeVelocityOrient = true, P(1, Vector3.zero, Vector3.down));
+        StandInLoop.Step(0.02f);
+        Quaternion q = Quaternion.Euler(Particles(c.Ps)[0].rotation3D);
+        Near(Vector3.forward, q * Vector3.forward);
+        Near(Vector3.right, q * Vector3.up);
     }
 
     [Fact]

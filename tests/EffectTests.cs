@@ -30,6 +30,8 @@ public class CryRibbonTests : SceneTest
         Ribbon(r =>
         {
             r.ConnectToParent = true;
+            r.SizeConstant = 0.5f;
+            r.FlipU = true;
             r.ColorOverLife.SetKeys(new[] { new GradientColorKey(Color.red, 0f) }, new GradientAlphaKey[0]);
         });
         StandInLoop.Step(0.02f);
@@ -39,6 +41,8 @@ public class CryRibbonTests : SceneTest
         Assert.Equal(72, mesh.triangles.Length);
         float[] ys = { -1f, -0.5f, -0.1f, 0.02f };
         for (int i = 0; i < 8; i++) Near(new Vector3(i < 4 ? -2f : 2f, ys[i % 4], 0f), (v[2 * i] + v[2 * i + 1]) / 2f);
+        Assert.Equal(1f, (v[0] - v[1]).magnitude, 4);
+        Assert.Equal(1f, mesh.uv[0].x);
         Color32 c = mesh.colors32[0];
         Assert.Equal((255, 0, 255), (c.r, c.g, c.a));
     }
@@ -113,6 +117,17 @@ public class PoolingTests : SceneTest
         Run(2f);
         Assert.False(tenth.activeSelf);
         Assert.True(roots[1] != null && roots[2] != null);
+    }
+
+    [Fact]
+    public void APlayingAudioSourceHoldsTheRootBack()
+    {
+        var stop = Effect(parkDelay: 0f);
+        stop.gameObject.AddComponent<AudioSource>().PlayOneShot(AudioClip.Create("tail", 3, 1, 1, false));
+        Run(2.5f);
+        Assert.True(stop.transform.parent.gameObject.activeSelf);
+        Run(1f);
+        Assert.False(stop.transform.parent.gameObject.activeSelf);
     }
 
     [Fact]

@@ -380,7 +380,7 @@ public class ParticleAffectorCoordinator : MonoBehaviour
         angleDeg *= Mathf.Sqrt(Mathf.Lerp(t * t, 1f, UnityEngine.Random.value));
         float a = angleDeg * Mathf.Deg2Rad;
         float roll = UnityEngine.Random.value * Mathf.PI * 2f;
-        Vector3 tan = Vector3.Cross(axisWorld, Mathf.Abs(axisWorld.y) < 0.9f ? Vector3.right : Vector3.up).normalized;
+        Vector3 tan = Vector3.Cross(axisWorld, Mathf.Abs(axisWorld.x) < 0.9f ? Vector3.right : Vector3.up).normalized;
         Vector3 bit = Vector3.Cross(axisWorld, tan);
         return axisWorld * Mathf.Cos(a) + (tan * Mathf.Cos(roll) + bit * Mathf.Sin(roll)) * Mathf.Sin(a);
     }
@@ -428,7 +428,7 @@ public class ParticleAffectorCoordinator : MonoBehaviour
             // Uniform over an annulus in the plane perpendicular to the axis, scaled per in-plane direction.
 
             Vector3 t = r.Axis.sqrMagnitude > 1e-6f ? r.Axis.normalized : Vector3.up;
-            Vector3 tanOffAxis = Vector3.Cross(t, Mathf.Abs(t.y) < 0.9f ? Vector3.right : Vector3.up).normalized;
+            Vector3 tanOffAxis = Vector3.Cross(t, Mathf.Abs(t.x) < 0.9f ? Vector3.right : Vector3.up).normalized;
             Vector3 bitOffAxis = Vector3.Cross(t, tanOffAxis);
             float ca = Mathf.Sqrt(Mathf.Lerp(inner * inner, 1f, UnityEngine.Random.value));
             float roll = UnityEngine.Random.value * Mathf.PI * 2f;
@@ -996,7 +996,7 @@ public class ParticleAffectorCoordinator : MonoBehaviour
                     Vector3 towardCam = -velAlignCam.transform.forward;
                     Vector3 perpCam = towardCam - Vector3.Dot(towardCam, dirVel) * dirVel;
 
-                    if (perpCam.sqrMagnitude < 1e-6f) perpCam = Vector3.Cross(dirVel, Mathf.Abs(dirVel.y) < 0.9f ? Vector3.right : Vector3.up);
+                    if (perpCam.sqrMagnitude < 1e-6f) perpCam = Vector3.Cross(dirVel, Mathf.Abs(dirVel.x) < 0.9f ? Vector3.right : Vector3.up);
 
                     perpCam.Normalize();
 
