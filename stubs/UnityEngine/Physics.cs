@@ -7,10 +7,7 @@ namespace UnityEngine
 {
     public enum ForceMode
     {
-        Force,
-        Acceleration,
-        Impulse,
-        VelocityChange,
+        Impulse = 1,
     }
 
     public enum QueryTriggerInteraction
@@ -48,16 +45,12 @@ namespace UnityEngine
         public Vector3 size { get; set; } = Vector3.one;
     }
 
-    // Unit inertia; the body is not integrated.
+    // Unit inertia, every torque taken as an impulse; the body is not integrated.
     public class Rigidbody : Component
     {
         public Vector3 angularVelocity { get; set; }
 
-        public void AddTorque(Vector3 torque, ForceMode mode)
-        {
-            bool impulse = mode == ForceMode.Impulse || mode == ForceMode.VelocityChange;
-            angularVelocity += impulse ? torque : torque * Time.fixedDeltaTime;
-        }
+        public void AddTorque(Vector3 torque, ForceMode mode) => angularVelocity += torque;
     }
 
     public static class Physics

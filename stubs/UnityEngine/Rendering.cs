@@ -92,7 +92,7 @@ namespace UnityEngine
         public static void DrawMesh(Mesh mesh, Matrix4x4 matrix, Material material, int layer, Camera camera, int submeshIndex,
             MaterialPropertyBlock properties, bool castShadows, bool receiveShadows)
         {
-            StandInLoop.Drawn.Add(new DrawnMesh { Mesh = mesh, Material = material, Layer = layer });
+            StandInLoop.Drawn.Add(new DrawnMesh { Mesh = mesh });
         }
     }
 

@@ -28,8 +28,6 @@ namespace UnityEngine
     public sealed class DrawnMesh
     {
         public Mesh Mesh;
-        public Material Material;
-        public int Layer;
     }
 
     public static class StandInLoop
