@@ -66,8 +66,8 @@ static class Program
 
         var lace = New("Gun stock lace", new Vector3(4f, 1f, 0f)).AddComponent<GunStockLace>();
         lace.collisionMask = 1;
-        var stock = New("Gun stock", new Vector3(4.5f, 0.75f, -0.35f)).AddComponent<BoxCollider>();
-        stock.size = new Vector3(4f, 1f, 0.3f);
+        var stock = New("Gun stock", new Vector3(4.85f, 0.75f, 0f)).AddComponent<BoxCollider>();
+        stock.size = new Vector3(0.3f, 1f, 4f);
 
         var blast = New("Explosion light", new Vector3(0f, 1f, 2f)).AddComponent<ExplosionLightFade>();
         blast.gameObject.AddComponent<Light>();
@@ -145,7 +145,7 @@ static class Program
         line[1] = $"DecalLayFlat: rotation (30, 45, 10) laid flat to {decal.transform.rotation.eulerAngles}, yaw kept";
         line[9] = $"PlayOnEnable: sparks playing after enable = {sparks.isPlaying}";
         string depth = camera.depthTextureMode.ToString();
-        float laceMax = 0f, fireMin = float.MaxValue, fireMax = 0f, sparksStopped = 0f, parkedAt = 0f;
+        float laceBack = 0f, laceForward = 0f, fireMin = float.MaxValue, fireMax = 0f, sparksStopped = 0f, parkedAt = 0f;
         int sparksLeft = 0;
         for (int frame = 1; frame <= 200; frame++)
         {
@@ -172,7 +172,9 @@ static class Program
                 line[15] = $"CryRibbon: at 0.6 s drew {mesh.vertices.Length} vertices, {mesh.triangles.Length / 3} triangles: a camera-facing strip behind each bullet, joined to it";
             }
             if (frame == 140) line[8] = $"HuntDollarSR: at 2.8 s still '{dollar.name}'";
-            laceMax = Mathf.Max(laceMax, Vector3.Angle(Vector3.down, lace.transform.rotation * Vector3.down));
+            Vector3 hang = lace.transform.rotation * Vector3.down;
+            if (hang.x < 0f) laceBack = Mathf.Max(laceBack, Vector3.Angle(Vector3.down, hang));
+            else laceForward = Mathf.Max(laceForward, Vector3.Angle(Vector3.down, hang));
             fireMin = Mathf.Min(fireMin, fire.Light.intensity);
             fireMax = Mathf.Max(fireMax, fire.Light.intensity);
             if (sparksStopped == 0f && !sparks.isPlaying)
@@ -184,7 +186,7 @@ static class Program
         }
 
         line[2] = $"CustomWaggleJoint: gravity swung the particle to the 45 deg limit; the hinge graphic looks at it, forward {hinge.hingeGraphic.forward}";
-        line[3] = $"GunStockLace: shoved 0.5 m along x, it swung at most {laceMax:F1} deg (limit 45), sliding off the gun stock's face";
+        line[3] = $"GunStockLace: shoved 0.5 m along +x, it trailed back {laceBack:F1} deg (limit 45), then swung forward at most {laceForward:F1} deg, sliding off the gun stock's face 0.2 m ahead";
         line[4] += $", then light and component off (enabled {blast.Light.enabled}/{blast.enabled})";
         line[5] = $"FireLightFlicker: intensity flickered between {fireMin:F2} and {fireMax:F2} (base 2 x 0.6..1.4)";
         var source = casing.GetComponent<AudioSource>();

@@ -103,10 +103,11 @@ public class CoordinatorTests : SceneTest
     // Forces
 
     [Fact]
-    public void UniformAccelerationAndDragAreIntegratedExactlyOverAFrame()
+    public void UniformAccelerationAndDragTowardsTheWindAreIntegratedExactlyOverAFrame()
     {
         var accel = Coord(c => { c.HasUniformAccel = true; c.UniformAccel = new Vector3(0f, -10f, 0f); }, P(1, Vector3.zero));
-        var drag = Coord(c => { c.HasDragCurve = true; c.DragCurve = new AnimationCurve(new Keyframe(0f, 2f)); }, P(1, Vector3.zero, new Vector3(10f, 0f, 0f)));
+        var drag = Coord(c => { c.HasDragCurve = true; c.DragCurve = new AnimationCurve(new Keyframe(0f, 2f)); c.DragWind = new Vector3(0f, 0f, 5f); },
+            P(1, Vector3.zero, new Vector3(10f, 0f, 0f)));
         StandInLoop.Step(0.1f);
         // The next frame moves each particle by its new velocity, landing where the exact motion puts it.
         var a = Particles(accel.Ps)[0];
@@ -114,8 +115,8 @@ public class CoordinatorTests : SceneTest
         Near(new Vector3(0f, -0.05f, 0f), a.position + a.velocity * 0.1f);
         var d = Particles(drag.Ps)[0];
         float e = Mathf.Exp(-0.2f);
-        Near(new Vector3(10f * e, 0f, 0f), d.velocity);
-        Near(new Vector3(1f + 5f * (1f - e), 0f, 0f), d.position + d.velocity * 0.1f);
+        Near(new Vector3(10f * e, 0f, 5f * (1f - e)), d.velocity);
+        Near(new Vector3(1f + 5f * (1f - e), 0f, 0.5f - 2.5f * (1f - e)), d.position + d.velocity * 0.1f);
     }
 
     [Fact]
@@ -181,7 +182,7 @@ public class CoordinatorTests : SceneTest
     [Fact]
     public void PixelClampHoldsScreenSizeBetweenFloorAndMaxFadingTinyParticles()
     {
-        MakeCamera(new Vector3(0f, 0f, -10f));
+        var cam = MakeCamera(new Vector3(0f, 0f, -10f));
         var tiny = P(1, Vector3.zero);
         tiny.startSize = 0.001f;
         var c = Coord(c => { c.HasPixelClamp = true; c.PixelSizeMin = 4f; c.PixelSizeMax = 10f; c.PixelSizeAffectOpacity = true; }, tiny, P(2, Vector3.zero));
@@ -191,6 +192,12 @@ public class CoordinatorTests : SceneTest
         Assert.Equal(4f * pixel, p[0].startSize, 5);
         Assert.Equal(13, p[0].startColor.a);
         Assert.Equal(10f * pixel, p[1].startSize, 5);
+        Assert.Equal(255, p[1].startColor.a);
+        // At 500 m the unit particle is 4.1 px: its own size again, not last frame's clamped one.
+        cam.transform.position = new Vector3(0f, 0f, -500f);
+        StandInLoop.Step(0.02f);
+        p = Particles(c.Ps);
+        Assert.Equal(1f, p[1].startSize, 5);
         Assert.Equal(255, p[1].startColor.a);
     }
 

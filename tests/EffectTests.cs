@@ -75,7 +75,7 @@ public class CryRibbonTests : SceneTest
 public class PoolingTests : SceneTest
 {
     // An effect root without a ParticleSystem, holding one non-looping system that has emitted.
-    static StopDisableWhenDone Effect(bool loop = false, float parkDelay = 2f)
+    static StopDisableWhenDone Effect(bool loop = false, float parkDelay = 2f, float duration = 1f)
     {
         var root = new GameObject("effect");
         var go = new GameObject("system");
@@ -84,7 +84,7 @@ public class PoolingTests : SceneTest
         var stop = go.AddComponent<StopDisableWhenDone>();
         var main = Emit(go, P(1, Vector3.zero, default, 0.5f)).main;
         main.loop = loop;
-        main.duration = 1f;
+        main.duration = duration;
         stop.ParkDelay = parkDelay;
         go.SetActive(true);
         return stop;
@@ -130,12 +130,20 @@ public class PoolingTests : SceneTest
         Assert.False(stop.transform.parent.gameObject.activeSelf);
     }
 
+    // A system stopped before its end, as SpawnDurationRuntime does, parks once its particles are gone.
     [Fact]
-    public void ALoopingSystemNeverParks()
+    public void ALoopingSystemOrOneStoppedBeforeItsEndParksOnlyOnceStopped()
     {
-        var stop = Effect(loop: true, parkDelay: 0f);
-        Run(5f);
-        Assert.True(stop.transform.parent.gameObject.activeSelf);
+        var looping = Effect(loop: true, parkDelay: 0f);
+        var cut = Effect(parkDelay: 0f, duration: 5f);
+        Run(2f);
+        Assert.True(looping.transform.parent.gameObject.activeSelf);
+        Assert.True(cut.transform.parent.gameObject.activeSelf);
+        looping.Ps.Stop();
+        cut.Ps.Stop();
+        Run(1f);
+        Assert.False(looping.transform.parent.gameObject.activeSelf);
+        Assert.False(cut.transform.parent.gameObject.activeSelf);
     }
 
     static ParticleSystem Spawner(float delay, float duration, out SpawnDurationRuntime spawner)

@@ -40,9 +40,15 @@ public class CustomWaggleJointTests : SceneTest
     static Vector3 Dir(float degrees) => new Vector3(Mathf.Cos(degrees * Mathf.Deg2Rad), Mathf.Sin(degrees * Mathf.Deg2Rad), 0f);
 
     [Fact]
-    public void GravitySwingsItToTheLimitAndTheGraphicFollows()
+    public void GravitySwingsItToTheLimitThroughAPausedFrameAndTheGraphicFollows()
     {
         var joint = Waggle(w => { });
+        Run(0.1f);
+        float swung = joint.hingeGraphic.forward.y;
+        // A paused frame (delta time 0) keeps the swing instead of throwing it back to rest.
+        StandInLoop.Step(0f);
+        StandInLoop.Step(0.02f);
+        Assert.True(joint.hingeGraphic.forward.y < swung);
         Run(2f);
         Near(Dir(-45f), joint.hingeGraphic.forward);
     }
@@ -78,16 +84,16 @@ public class CustomWaggleJointTests : SceneTest
 
 public class GunStockLaceTests : SceneTest
 {
-    // Both laces are shoved along +x, which swings them towards -z; one has a wall there.
+    // Both laces are shoved along +x: they trail towards -x, then swing forward; one has a wall ahead.
     [Fact]
-    public void SwingsFromParentMotionWithinMaxAngleAndSlidesAlongAWall()
+    public void TrailsAgainstParentMotionWithinMaxAngleAndSlidesAlongAWall()
     {
         var free = Make<GunStockLace>();
         var walled = Make<GunStockLace>(l => l.collisionMask = 1, new Vector3(10f, 0f, 0f));
         var wall = new GameObject("wall").AddComponent<BoxCollider>();
-        wall.transform.position = new Vector3(11f, -0.25f, -0.35f);
-        wall.size = new Vector3(4f, 1f, 0.3f);
-        float freeMax = 0f, walledMax = 0f;
+        wall.transform.position = new Vector3(10.85f, -0.25f, 0f);
+        wall.size = new Vector3(0.3f, 1f, 4f);
+        float freeMax = 0f, trailed = 0f, walledForward = 0f;
         for (int i = 0; i < 100; i++)
         {
             if (i < 10)
@@ -96,11 +102,15 @@ public class GunStockLaceTests : SceneTest
                 walled.transform.position += Vector3.right * 0.05f;
             }
             StandInLoop.Step(0.02f);
-            freeMax = Mathf.Max(freeMax, Vector3.Angle(Vector3.down, free.transform.rotation * Vector3.down));
-            walledMax = Mathf.Max(walledMax, Vector3.Angle(Vector3.down, walled.transform.rotation * Vector3.down));
+            Vector3 hang = free.transform.rotation * Vector3.down;
+            if (i == 9) trailed = hang.x;
+            freeMax = Mathf.Max(freeMax, Vector3.Angle(Vector3.down, hang));
+            walledForward = Mathf.Max(walledForward, (walled.transform.rotation * Vector3.down).x);
         }
+        Assert.InRange(trailed, -0.5f, -0.3f);
         Assert.InRange(freeMax, 44.9f, 45.01f);
-        Assert.InRange(walledMax, 1f, 30f);
+        // The wall's face is 0.2 m ahead of the pivot: the rod, 0.5 m long, slides off it past about 24 degrees.
+        Assert.InRange(walledForward, 0.2f, 0.41f);
     }
 }
 
@@ -110,7 +120,7 @@ public class LightTests : SceneTest
         => Make<T>(c => { c.gameObject.AddComponent<Light>(); setup(c); });
 
     [Fact]
-    public void ExplosionLightIsDarkDuringDelayThenFollowsItsCurveThenSwitchesOff()
+    public void ExplosionLightIsDarkDuringDelayThenFollowsItsCurveThenSwitchesOffUntilReused()
     {
         var fade = Lit<ExplosionLightFade>(f =>
         {
@@ -125,6 +135,11 @@ public class LightTests : SceneTest
         Run(0.6f);
         Assert.False(fade.Light.enabled);
         Assert.False(fade.enabled);
+        // Reused, as from a pool: lit again on the same curve.
+        fade.enabled = true;
+        Run(1f);
+        Assert.True(fade.Light.enabled);
+        Assert.Equal(1f, fade.Light.intensity, 3);
     }
 
     [Fact]

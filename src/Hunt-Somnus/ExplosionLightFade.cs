@@ -24,6 +24,8 @@ public class ExplosionLightFade : MonoBehaviour
     void OnEnable()
     {
         startTime = Time.time;
+        // Reused instances start lit again
+        if (Light != null) Light.enabled = true;
     }
 
     void Update()

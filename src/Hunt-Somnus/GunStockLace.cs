@@ -40,7 +40,7 @@ public class GunStockLace : MonoBehaviour
 
         // Compute angular acceleration
         Vector3 gravityEffect = Vector3.Cross(pendulumDirection.normalized, Vector3.down) *gravity / length;
-        Vector3 inertiaEffect = acceleration / deltaTime;
+        Vector3 inertiaEffect = Vector3.Cross(pendulumDirection.normalized, -acceleration) / deltaTime;
         Vector3 angularAcceleration = gravityEffect + inertiaEffect;
 
         // Update angular velocity and apply damping

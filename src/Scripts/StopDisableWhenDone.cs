@@ -128,6 +128,7 @@ public class StopDisableWhenDone : MonoBehaviour
         if (depth > 8) return true;
         if (ps == null || !ps.gameObject.activeInHierarchy) return true;
         if (ps.IsAlive()) return false;
+        if (!ps.isPlaying) return true;
         if (ps.main.loop) return false;
         var delay = ps.main.startDelay;
         if (delay.mode != ParticleSystemCurveMode.Constant) return false;

@@ -848,6 +848,7 @@ public class ParticleAffectorCoordinator : MonoBehaviour
                     float died = p.startLifetime;
                     float age01 = (died > 0f) ? Mathf.Clamp01(1f - (p.remainingLifetime / died)) : 0f;
                     drag = DragCurve.Evaluate(age01);
+                    newTangent += DragWind; // drag pulls towards the wind
                     if (HasDragRandom && DragRandomMax > DragRandomMin) drag *= Mathf.Lerp(DragRandomMin, DragRandomMax, Hash01(p.randomSeed));
 
                 }
@@ -1017,6 +1018,20 @@ public class ParticleAffectorCoordinator : MonoBehaviour
 
                 {
 
+                    // Clamp from the particle's own size and alpha, not last frame's clamped ones
+                    if (!HasFacingFade)
+                    {
+                        if (!_facingBase.TryGetValue(p.randomSeed, out var baseSO))
+                        {
+                            baseSO = new Vector2(p.startSize, p.startColor.a);
+                            _facingBase[p.randomSeed] = baseSO;
+                        }
+                        p.startSize = baseSO.x;
+                        Color32 cb = p.startColor;
+                        cb.a = (byte)baseSO.y;
+                        p.startColor = cb;
+                    }
+
                     float floorPx = PixelSizeMin > 0f ? PixelSizeMin : 4f;
                     float vieH = Screen.height;
                     float fovHalf = vieH > 1f ? (velAlignCam.fieldOfView * Mathf.Deg2Rad / vieH) * 0.5f : 0f;
@@ -1054,7 +1069,7 @@ public class ParticleAffectorCoordinator : MonoBehaviour
             }
 
             Ps.SetParticles(buffer, n);
-            if (HasFacingFade && _facingBase.Count > n * 2 + 16)
+            if ((HasFacingFade || HasPixelClamp) && _facingBase.Count > n * 2 + 16)
 
             {
 

@@ -87,7 +87,7 @@ public class CustomWaggleJoint : MonoBehaviour
         float effectiveAngleMax;
         GetEffectiveAngleLimits(out effectiveAngleMin, out effectiveAngleMax);
         particlePos = ProjectOnHinge(newParticlePos, origin, rotationDir, waggleDir, distanceLimit, effectiveAngleMin, effectiveAngleMax);
-        particleVel = (particlePos - oldParticlePos) / dT;
+        if (dT > 0f) particleVel = (particlePos - oldParticlePos) / dT;
 
         if (hingeGraphic != null)
         {
