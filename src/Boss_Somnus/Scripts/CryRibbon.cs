@@ -428,10 +428,10 @@ public class CryRibbon : MonoBehaviour
         {
             float ageOverLife = m_ageBuf[i];
 
-            Vector3 windAlign = m_posBuf[Mathf.Min(i + 1, count - 1)] - m_posBuf[Mathf.Max(i - 1, 0)];
+            Vector3 chord = m_posBuf[Mathf.Min(i + 1, count - 1)] - m_posBuf[Mathf.Max(i - 1, 0)];
 
             Vector3 toCam = m_posBuf[i] - camPos;
-            Vector3 right = Vector3.Cross(windAlign, toCam);
+            Vector3 right = Vector3.Cross(chord, toCam);
             if (right.sqrMagnitude < 1e-12f) right = lastRight;
             else right.Normalize();
             lastRight = right;
@@ -449,11 +449,11 @@ public class CryRibbon : MonoBehaviour
 
             if (fadeFacing)
             {
-                float ChordLength = windAlign.magnitude;
-                if (ChordLength > 1e-6f)
+                float chordLength = chord.magnitude;
+                if (chordLength > 1e-6f)
                 {
-                    float sinTheta = Mathf.Clamp01(Mathf.Abs(Vector3.Dot(windAlign / ChordLength, toCam.normalized)));
-                    alpha *= FacingOpacity.Evaluate(sinTheta);
+                    float cosTheta = Mathf.Clamp01(Mathf.Abs(Vector3.Dot(chord / chordLength, toCam.normalized)));
+                    alpha *= FacingOpacity.Evaluate(cosTheta);
                 }
             }
 
@@ -492,9 +492,9 @@ public class CryRibbon : MonoBehaviour
         if (connector)
         {
             Vector3 anchor = m_parents[slot].Pos;
-            Vector3 right2 = anchor - camPos;
-            if (right2.sqrMagnitude < 1e-12f) right2 = prevNormal;
-            else right2 = -right2.normalized;
+            Vector3 anchorNormal = anchor - camPos;
+            if (anchorNormal.sqrMagnitude < 1e-12f) anchorNormal = prevNormal;
+            else anchorNormal = -anchorNormal.normalized;
             Vector4 anchorTangent = new Vector4(lastRight.x, lastRight.y, lastRight.z, -1f);
             float cv = prevV;
 
@@ -502,13 +502,13 @@ public class CryRibbon : MonoBehaviour
             m_verts.Add(anchor - lastRight * prevRibbonWidth);
             m_uvs.Add(new Vector2(ca0, cv));
             m_cols.Add(prevColor);
-            m_norms.Add(right2);
+            m_norms.Add(anchorNormal);
             m_tans.Add(anchorTangent);
 
             m_verts.Add(anchor + lastRight * prevRibbonWidth);
             m_uvs.Add(new Vector2(ca1, cv));
             m_cols.Add(prevColor);
-            m_norms.Add(right2);
+            m_norms.Add(anchorNormal);
             m_tans.Add(anchorTangent);
 
             segs = count;
