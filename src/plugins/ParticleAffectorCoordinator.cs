@@ -725,7 +725,7 @@ public class ParticleAffectorCoordinator : MonoBehaviour
 
                 }
 
-                Vector3 termOneAccel = Vector3.zero;
+                Vector3 accel = Vector3.zero;
 
                 if (HasUniformAccel)
 
@@ -737,14 +737,14 @@ public class ParticleAffectorCoordinator : MonoBehaviour
 
                     {
 
-                        float died = p.startLifetime;
+                        float lifetime = p.startLifetime;
 
-                        float age01 = (died > 0f) ? Mathf.Clamp01(1f - (p.remainingLifetime / died)) : 0f; // 0 at birth, 1 at death
+                        float age01 = (lifetime > 0f) ? Mathf.Clamp01(1f - (p.remainingLifetime / lifetime)) : 0f; // 0 at birth, 1 at death
 
                         sf = UniformAccelCurve.Evaluate(age01);
                     }
 
-                    termOneAccel += UniformAccel * sf;
+                    accel += UniformAccel * sf;
 
                 }
 
@@ -790,7 +790,7 @@ public class ParticleAffectorCoordinator : MonoBehaviour
                         {
 
                             float gMag = g.Accel / (1f + gDecay * gDist2);
-                            termOneAccel += toCenter.normalized * gMag;
+                            accel += toCenter.normalized * gMag;
 
                         }
 
@@ -845,8 +845,8 @@ public class ParticleAffectorCoordinator : MonoBehaviour
 
                 {
 
-                    float died = p.startLifetime;
-                    float age01 = (died > 0f) ? Mathf.Clamp01(1f - (p.remainingLifetime / died)) : 0f;
+                    float lifetime = p.startLifetime;
+                    float age01 = (lifetime > 0f) ? Mathf.Clamp01(1f - (p.remainingLifetime / lifetime)) : 0f;
                     drag = DragCurve.Evaluate(age01);
                     newTangent += DragWind; // drag pulls towards the wind
                     if (HasDragRandom && DragRandomMax > DragRandomMin) drag *= Mathf.Lerp(DragRandomMin, DragRandomMax, Hash01(p.randomSeed));
@@ -869,27 +869,27 @@ public class ParticleAffectorCoordinator : MonoBehaviour
 
                 }
 
-                if (drag > 0f || termOneAccel.sqrMagnitude > 0f)
+                if (drag > 0f || accel.sqrMagnitude > 0f)
 
                 {
 
                     Vector3 v0 = vel;
-                    Vector3 vTarget = termOneAccel + (newTangent - v0) * drag;
-                    float kk = drag * dt;
+                    Vector3 vTarget = accel + (newTangent - v0) * drag;
+                    float dragDt = drag * dt;
                     float f;
                     Vector3 aAvg;
-                    float pPos;
-                    if (kk > 1e-6f)
+                    float posFactor;
+                    if (dragDt > 1e-6f)
 
                     {
 
-                        float e = Mathf.Exp(-kk);
+                        float e = Mathf.Exp(-dragDt);
 
-                        f = (1f - e) / kk;
-                        float g = (kk - 1f + e) / (kk * kk);
+                        f = (1f - e) / dragDt;
+                        float g = (dragDt - 1f + e) / (dragDt * dragDt);
 
                         aAvg = vTarget * (dt * f);
-                        pPos = g;
+                        posFactor = g;
 
                     }
 
@@ -897,20 +897,20 @@ public class ParticleAffectorCoordinator : MonoBehaviour
 
                     {
 
-                        f = 1f - 0.5f * kk; // series expansion for small drag * dt
+                        f = 1f - 0.5f * dragDt; // series expansion for small drag * dt
 
-                        float g = 0.5f - kk / 6f;
+                        float g = 0.5f - dragDt / 6f;
 
                         aAvg = vTarget * (dt * f);
-                        pPos = g;
+                        posFactor = g;
 
                     }
 
                     vel = v0 + aAvg;
 
-                    if (UnityUsesNewVelocityForPosition) pos += (v0 - vel) * dt + vTarget * (dt * pPos * dt);
+                    if (UnityUsesNewVelocityForPosition) pos += (v0 - vel) * dt + vTarget * (dt * posFactor * dt);
 
-                    else pos += vTarget * (dt * pPos * dt);
+                    else pos += vTarget * (dt * posFactor * dt);
 
                 }
 
@@ -939,12 +939,12 @@ public class ParticleAffectorCoordinator : MonoBehaviour
                 {
 
                     uint seed = p.randomSeed;
-                    if (!_facingBase.TryGetValue(seed, out var baseSO))
+                    if (!_facingBase.TryGetValue(seed, out var baseSizeAlpha))
 
                     {
 
-                        baseSO = new Vector2(p.startSize, p.startColor.a);
-                        _facingBase[seed] = baseSO;
+                        baseSizeAlpha = new Vector2(p.startSize, p.startColor.a);
+                        _facingBase[seed] = baseSizeAlpha;
 
                     }
 
@@ -978,10 +978,10 @@ public class ParticleAffectorCoordinator : MonoBehaviour
 
                     float alphaScale = FacingOpacityCurve != null && FacingOpacityCurve.length > 0 ? Mathf.Clamp01(FacingOpacityCurve.Evaluate(sinA)) : 1f;
 
-                    p.startSize = baseSO.x * sizeScale;
+                    p.startSize = baseSizeAlpha.x * sizeScale;
                     Color32 c = p.startColor;
 
-                    c.a = (byte)Mathf.Clamp(Mathf.RoundToInt(baseSO.y * alphaScale), 0, 255);
+                    c.a = (byte)Mathf.Clamp(Mathf.RoundToInt(baseSizeAlpha.y * alphaScale), 0, 255);
 
                     p.startColor = c;
 
@@ -1021,22 +1021,22 @@ public class ParticleAffectorCoordinator : MonoBehaviour
                     // Clamp from the particle's own size and alpha, not last frame's clamped ones
                     if (!HasFacingFade)
                     {
-                        if (!_facingBase.TryGetValue(p.randomSeed, out var baseSO))
+                        if (!_facingBase.TryGetValue(p.randomSeed, out var baseSizeAlpha))
                         {
-                            baseSO = new Vector2(p.startSize, p.startColor.a);
-                            _facingBase[p.randomSeed] = baseSO;
+                            baseSizeAlpha = new Vector2(p.startSize, p.startColor.a);
+                            _facingBase[p.randomSeed] = baseSizeAlpha;
                         }
-                        p.startSize = baseSO.x;
+                        p.startSize = baseSizeAlpha.x;
                         Color32 cb = p.startColor;
-                        cb.a = (byte)baseSO.y;
+                        cb.a = (byte)baseSizeAlpha.y;
                         p.startColor = cb;
                     }
 
                     float floorPx = PixelSizeMin > 0f ? PixelSizeMin : 4f;
-                    float vieH = Screen.height;
-                    float fovHalf = vieH > 1f ? (velAlignCam.fieldOfView * Mathf.Deg2Rad / vieH) * 0.5f : 0f;
+                    float viewHeight = Screen.height;
+                    float halfAnglePerPixel = viewHeight > 1f ? (velAlignCam.fieldOfView * Mathf.Deg2Rad / viewHeight) * 0.5f : 0f;
 
-                    if (fovHalf > 1e-9f)
+                    if (halfAnglePerPixel > 1e-9f)
 
                     {
 
@@ -1048,11 +1048,11 @@ public class ParticleAffectorCoordinator : MonoBehaviour
 
                         {
 
-                            float natural = p.startSize / (depth * fovHalf);
+                            float natural = p.startSize / (depth * halfAnglePerPixel);
                             float target = natural;
                             if (target < floorPx) target = floorPx;
                             if (!PixelSizeMaxInfinite && PixelSizeMax > 0f && target > PixelSizeMax) target = PixelSizeMax;
-                            p.startSize = target * depth * fovHalf;
+                            p.startSize = target * depth * halfAnglePerPixel;
 
                             if (PixelSizeAffectOpacity)
                             {
