@@ -14,13 +14,12 @@ public class HuntDollarSR : MonoBehaviour
     IEnumerator Start()
     {
         yield return new WaitForSeconds(3);
-        string ObjStringName = "CharcoalBriquette(Clone)";
-        this.gameObject.name = ObjStringName;
+        string briquetteName = "CharcoalBriquette(Clone)";
+        this.gameObject.name = briquetteName;
         Collider[] colliders = this.GetComponentsInChildren<Collider>(true);
         for (int i = 0; i < colliders.Length; i++)
         {
-            Component collider = colliders[i];
-            collider.gameObject.name = ObjStringName;
+            colliders[i].gameObject.name = briquetteName;
         }
     }
 }
